@@ -642,7 +642,8 @@ namespace N1_Updater
             {
                 if (!f.ShowForm(_dbSetupForm_InfoFromN1Engine, false))
                 {
-                    this.Close();
+                    // Closed once shown: Mono disposes a form closed during Load, and Application.Run never ends.
+                    this.Shown += delegate { this.Close(); };
                 }
             }
             if (_dbSetupForm_InfoFromN1Engine.SelectedConnection == null ||

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Diagnostics;
 using System.Net;
@@ -18,7 +19,7 @@ namespace N1_Updater
         public const string UP_TO_DATE = " is up to date.";
         public const string DATE_FAIL = " has wrong date.";
 
-        static string RootPath = "https://downloads.vendor.example/updater/";
+        static string RootPath = ConfigurationManager.AppSettings["RootPath"];
         public static string DefaultTemplatePath;
 
         public double SwRev { get; set; }
@@ -366,7 +367,7 @@ namespace N1_Updater
             }
             else
             {
-                sUserBase = sUserBase + @"\Narrative1\Lorlanex Templates\Default Templates\General Use";
+                sUserBase = sUserBase + @"\Narrative1\Lorlanex Templates\Default Templates\General Use\";
                 string sErr2 = ForceDirToExist(sUserBase);
                 if (sErr2.Length > 0)
                 {
