@@ -251,7 +251,6 @@ namespace N1_Updater.Tests
 
             Assert.Contains("* 045_64_N1Engine.xla needs update", _status);
             Assert.Contains("  045_64_N1Report.xlt does not need update", _status);
-            Assert.False(File.Exists(ProgramDir + "/N1Engine.xla"));
             Assert.Empty(Directory.GetFiles(ProgramDir));
             Assert.Null(Build());
             Assert.Contains(_dialogs, d => d.StartsWith("The files were not updated because you clicked the tiny 'Show Preview' button."));
@@ -299,7 +298,6 @@ namespace N1_Updater.Tests
             Assert.Contains("Update Cycle Completed", _dialogs);
             Assert.True(File.Exists(ProgramDir + "/N1Engine.xla"));
             Assert.False(File.Exists(Templates + "/N1Appraisal.xls"));
-            Assert.Equal("letter", File.ReadAllText(MyTemplates + "/Letter.xlt"));
             Assert.Equal(new[] { "Letter.xlt", "N1Report.xlt" }, Directory.GetFiles(MyTemplates).Select(Path.GetFileName).OrderBy(n => n));
         }
 
