@@ -163,6 +163,19 @@ namespace N1_Updater
                             if (_iNextUpdate < _lstUpdates.Count)
                             {
                                 SwUpdate u = _lstUpdates[_iNextUpdate];
+                                if (SwUpdate.ParseDirectory(u.DestFolder) == null)
+                                {
+                                    if (u.FileName == "N1Code.dot" || u.FileName == "N1Ribbon.dotm")
+                                    {
+                                        programPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\Winword.exe");
+                                        if (programPath != null)
+                                        {
+                                            objPath = programPath.GetValue("Path");
+                                            APP_PATH = (objPath as string) + @"STARTUP";
+                                            u.DestFolder = APP_PATH;
+                                        }
+                                    }
+                                }
                                 sMsg = u.DoUpdateIfNeeded();
                                 if(sMsg.Substring(sMsg.Length-" successfully replaced.".Length) == " successfully replaced.")
                                 {
@@ -171,16 +184,6 @@ namespace N1_Updater
                                 else if (sMsg.Substring(sMsg.Length - " successfully added.".Length) == " successfully added.")
                                 {
                                     _nFilesThatHaveBeenUpdated += 1;
-                                }
-                                if (SwUpdate.ParseDirectory(u.DestFolder) == null)
-                                {
-                                    if (u.FileName == "N1Code.dot" || u.FileName == "N1Ribbon.dotm")
-                                    {
-                                        programPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\Winword.exe");
-                                        objPath = programPath.GetValue("Path");
-                                        APP_PATH = (objPath as string) + @"STARTUP";
-                                        u.DestFolder = APP_PATH;
-                                    }
                                 }
                                 _iBytesDownloadedSoFar += u.FileSize;
                                 iProgress = 25 + (int)(75.0 * ((double)_iBytesDownloadedSoFar) / ((double)_iTotalBytesToDownload));
@@ -265,6 +268,9 @@ namespace N1_Updater
                                 + Environment.NewLine + "Processing Step: " + sStep
                                 + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace);
                 _eNextStep = eeSteps.Finished;
+                _bProblemFound = true;
+                if (sStep != eeSteps.Finished.ToString())
+                    timer.Enabled = true;
             }
         }
 

@@ -209,8 +209,8 @@ namespace N1_Updater
                 }
             }
 
-            WebClient wc = new WebClient();
             bool bRetry = true;
+            using (WebClient wc = new WebClient())
             while (bRetry == true)
             {
                 try
@@ -419,7 +419,7 @@ namespace N1_Updater
             if (sUserBase.Length > 0 && Directory.Exists(sUserBase))
             {
                 sUserBase = sUserBase + @"My Templates\General Use\";
-                if (Directory.Exists(sUserBase) == true) return "";
+                if (Directory.Exists(sUserBase) == true) return sUserBase;
 
                 string sErr1 = ForceDirToExist(sUserBase);
                 if (sErr1.Length > 0)

@@ -36,7 +36,7 @@ namespace N1_Updater.Tests
         public UpdaterTests()
         {
             Assert.Equal(HOME, Environment.GetEnvironmentVariable("HOME"));
-            foreach (string dir in new[] { ProgramDir, HOME + "/Narrative1", Served })
+            foreach (string dir in new[] { ProgramDir, HOME + "/Narrative1", HOME + "/Word", Served })
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
             Registry.CurrentUser.DeleteSubKeyTree(KEY, false);
@@ -144,7 +144,7 @@ namespace N1_Updater.Tests
                     _dialogs.Add(text);
                     dialog.DialogResult = (answer == null ? null : answer(dialog, text)) ?? DialogResult.Cancel;
                     if (new[] { "Update Cycle Completed", "Problems were encountered", "Not all files were updated",
-                                "The files were not updated", "Unhandled Exception" }.Any(text.StartsWith))
+                                "The files were not updated" }.Any(text.StartsWith))
                         ended = true;
                     return;
                 }
@@ -335,6 +335,34 @@ namespace N1_Updater.Tests
         }
 
         [Fact]
+        public void WordTemplateWhoseFolderIsGone_GoesToWordsStartupFolderOrIsReported()
+        {
+            const string WORD = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\Winword.exe";
+            string startup = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Microsoft/Word/STARTUP";
+            AddFile(@"(AppRoaming)\Microsoft\Word\STARTUP", "N1Code.dot", "code 45.64", true);
+            // The folder is there when the list is made (as MS Word finds it) and gone when the file's turn comes.
+            Action<F_N1Updater> removeFolder = form =>
+            {
+                if (Directory.Exists(startup) && Find(form, "txtStatus").Text.Contains("Starting to update files"))
+                    Directory.Delete(startup);
+            };
+            Registry.LocalMachine.DeleteSubKeyTree(WORD, false);
+            Directory.CreateDirectory(startup);
+
+            Run(form => Click(form, "btnGo"), null, removeFolder);
+            Assert.Contains("Could not find word startup folder.", _status);
+            Assert.StartsWith("Not all files were updated.", _dialogs.Last());
+
+            Directory.CreateDirectory(HOME + "/Word/STARTUP");
+            Directory.CreateDirectory(startup);
+            Registry.LocalMachine.CreateSubKey(WORD).SetValue("Path", HOME + "/Word/");
+            Run(form => Click(form, "btnGo"), null, removeFolder);
+            Registry.LocalMachine.DeleteSubKeyTree(WORD, false);
+            Assert.Contains("N1Code.dot successfully added.", _status);
+            Assert.Equal("code 45.64", File.ReadAllText(HOME + "/Word/STARTUP/N1Code.dot"));
+        }
+
+        [Fact]
         public void ProgramFolderThatCannotBeWritten_ShowsThePermissionProblem()
         {
             Directory.CreateDirectory(ProgramDir + "/TestFile.txt");
@@ -342,6 +370,7 @@ namespace N1_Updater.Tests
             Run(form => Click(form, "btnGo"));
 
             Assert.Contains(_dialogs, d => d.StartsWith("N1 Updater cannot write to its program folder."));
+            Assert.StartsWith("Problems were encountered.", _dialogs.Last());
             Assert.Equal(new[] { ProgramDir + "/TestFile.txt" }, Directory.GetFileSystemEntries(ProgramDir));
         }
     }
