@@ -177,16 +177,16 @@ namespace N1_Updater
                                     }
                                 }
                                 sMsg = u.DoUpdateIfNeeded();
-                                if(sMsg.Substring(sMsg.Length-" successfully replaced.".Length) == " successfully replaced.")
+                                if(sMsg.Substring(sMsg.Length-SwUpdate.SUCCESS.Length) == SwUpdate.SUCCESS)
                                 {
                                     _nFilesThatHaveBeenUpdated += 1;
                                 }
-                                else if (sMsg.Substring(sMsg.Length - " successfully added.".Length) == " successfully added.")
+                                else if (sMsg.Substring(sMsg.Length - SwUpdate.SUCCESSADD.Length) == SwUpdate.SUCCESSADD)
                                 {
                                     _nFilesThatHaveBeenUpdated += 1;
                                 }
                                 _iBytesDownloadedSoFar += u.FileSize;
-                                iProgress = 25 + (int)(75.0 * ((double)_iBytesDownloadedSoFar) / ((double)_iTotalBytesToDownload));
+                                iProgress = 25 + (int)(75.0 * _iBytesDownloadedSoFar / _iTotalBytesToDownload);
                                 _iNextUpdate++;
                             }
                             else

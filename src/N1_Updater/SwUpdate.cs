@@ -159,7 +159,7 @@ namespace N1_Updater
                 sRet = Environment.GetEnvironmentVariable("ProgramFiles") + sSubdirectory;
             }
             if (Directory.Exists(sRet) == false)
-                sRet = System.Windows.Forms.Application.StartupPath; ;
+                sRet = System.Windows.Forms.Application.StartupPath;
             return sRet;
         }
 
@@ -167,7 +167,7 @@ namespace N1_Updater
         {
             if (IsUpdateNeeded == false)
             {
-                return string.Format("{0} is up to date.", FileName);
+                return FileName + UP_TO_DATE;
             }
             if (string.Compare(FileName,"N1_Updater.exe",true)==0)
             {
