@@ -18,8 +18,6 @@ namespace N1_Updater
         private const string SW_VERSION = "45.64 PROD";
         private const string PROGRAM_FILES = @"(ProgramFiles)\Lorlanex";
         private RegistryKey programPath;
-        private object objPath;
-        private string APP_PATH;
         //------------ PARAMETERS USED AT RUN TIME
         private MySqlConnection _connMySQL = null;
         private SqlConnection _connSqlServer = null;
@@ -170,9 +168,7 @@ namespace N1_Updater
                                         programPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\Winword.exe");
                                         if (programPath != null)
                                         {
-                                            objPath = programPath.GetValue("Path");
-                                            APP_PATH = (objPath as string) + @"STARTUP";
-                                            u.DestFolder = APP_PATH;
+                                            u.DestFolder = (programPath.GetValue("Path") as string) + @"STARTUP";
                                         }
                                     }
                                 }
