@@ -35,7 +35,7 @@ namespace N1_Updater
             return true;
         }
 
-        #region Windows Inspired Code
+        #region Windows Form Designer generated code
         private void InitializeComponent()
         {
             this.lblConnection = new System.Windows.Forms.Label();

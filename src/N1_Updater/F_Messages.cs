@@ -36,7 +36,7 @@ namespace N1_Updater
             return ShowDialog();
         }
 
-        #region Windows Inspired Code
+        #region Windows Form Designer generated code
         private void InitializeComponent()
         {
             this.lblMessage = new System.Windows.Forms.Label();

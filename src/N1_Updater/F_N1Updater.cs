@@ -196,7 +196,7 @@ namespace N1_Updater
 
                     case eeSteps.Finished:
                         {
-                            bool isFlagUpdated = true;
+                            bool bAllFilesUpdated = true;
                             sMsg = "Finished updating files" + Environment.NewLine;
                             AddStatus(100, sMsg);
                             // Close connections to database.
@@ -205,7 +205,7 @@ namespace N1_Updater
                                 AddStatus(100, _nFilesThatHaveBeenUpdated + " files updated");
                                 if (_nFilesThatHaveBeenUpdated < _nFilesToBeUpdated)
                                 {
-                                    isFlagUpdated = false;
+                                    bAllFilesUpdated = false;
                                 }
                             }
                             if (_connMySQL != null)
@@ -221,7 +221,7 @@ namespace N1_Updater
                             {
                                 MessageBox.Show("Problems were encountered. Files may still need to be updated. Please correct the problem and run the program again.");
                             }
-                            else if (isFlagUpdated)
+                            else if (bAllFilesUpdated)
                             {
                                 if (runOdbcInstaller)
                                 {
@@ -281,15 +281,15 @@ namespace N1_Updater
 
         private bool CheckProgramFilesDirectory()
         {
-            string Vpath = SwUpdate.ParseDirectory(PROGRAM_FILES);
-            string Vfilename = Vpath + "TestFile.txt";
+            string sDir = SwUpdate.ParseDirectory(PROGRAM_FILES);
+            string sPath = sDir + "TestFile.txt";
             try
             {
-                using (StreamWriter w = new StreamWriter(Vfilename))
+                using (StreamWriter w = new StreamWriter(sPath))
                 { w.WriteLine("This is a test file.");
                     w.Close();
                 }
-                System.IO.File.Delete(Vfilename);
+                System.IO.File.Delete(sPath);
             }
             catch (Exception e)
             {
@@ -721,7 +721,7 @@ namespace N1_Updater
 
         #endregion
 
-        #region Windows Inspired Code
+        #region Windows Form Designer generated code
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
